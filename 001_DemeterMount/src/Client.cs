@@ -129,3 +129,108 @@ sealed class ReadCache(DemeterClient client)
     sealed record BlockKey(string Path, string? ETag, long Length, long Offset);
     sealed record Block(BlockKey Key, Lazy<Task<byte[]>> Data);
 }
+
+/// <summary>
+/// The remote file server's HTTP API. Every call that is not a GET changes the server, so it
+/// raises Mutation around itself; non-success answers become RemoteException.
+/// </summary>
+public sealed class DemeterClient
+{
+    static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    readonly HttpClient http;
+
+    public DemeterClient(Uri endpoint, string key, string secret)
+    {
+        Endpoint = endpoint;
+        http = new HttpClient { BaseAddress = endpoint };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{key}:{secret}")));
+    }
+
+    public Uri Endpoint { get; }
+    public string ServiceName => Endpoint.Host;
+    public event Action<bool>? Mutation;
+
+    /// <summary>
+    /// "\a\\b\" becomes "/a/b" and "" becomes "/". "." and ".." stay: callers refuse them.
+    /// </summary>
+    public static string Normalize(string path) =>
+        "/" + string.Join('/', path.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries));
+
+    public static string Name(string path)
+    {
+        string normalized = Normalize(path);
+        return normalized[(normalized.LastIndexOf('/') + 1)..];
+    }
+
+    public Task<RemoteEntry> Stat(string path, CancellationToken ct = default) => Json<RemoteEntry>(new(HttpMethod.Get, Query("entries", path)), ct);
+    public Task<RemoteEntry[]> List(string path, CancellationToken ct = default) => Json<RemoteEntry[]>(new(HttpMethod.Get, Query("list", path)), ct);
+    public Task<RemoteVolume> Volume(CancellationToken ct = default) => Json<RemoteVolume>(new(HttpMethod.Get, "volume"), ct);
+
+    /// <summary>
+    /// If-Match makes the server refuse (412) a file that changed since entry was read, so blocks
+    /// of two versions never mix.
+    /// </summary>
+    public async Task<int> Read(RemoteEntry entry, long offset, Memory<byte> buffer, CancellationToken ct = default)
+    {
+        HttpRequestMessage request = new(HttpMethod.Get, Query("content", entry.Path));
+        request.Headers.Range = new RangeHeaderValue(offset, offset + buffer.Length - 1);
+        request.Headers.IfMatch.Add(Tag(entry.ETag!));
+        using HttpResponseMessage response = await Send(request, ct);
+        await using Stream stream = await response.Content.ReadAsStreamAsync(ct);
+        return await stream.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, ct);
+    }
+
+    public Task<RemoteEntry> Create(string path, bool directory, CancellationToken ct = default) =>
+        Json<RemoteEntry>(new(HttpMethod.Post, Query("entries", path) + $"&directory={directory}"), ct);
+
+    /// <summary>
+    /// A null baseETag asks for a file that does not exist yet (If-None-Match: *).
+    /// </summary>
+    public Task<UploadProgress> BeginUpload(string path, long length, string? baseETag, CancellationToken ct = default)
+    {
+        HttpRequestMessage request = new(HttpMethod.Post, Query("uploads", path) + $"&length={length}");
+        if (baseETag is null) request.Headers.IfNoneMatch.Add(EntityTagHeaderValue.Any);
+        else request.Headers.IfMatch.Add(Tag(baseETag));
+        return Json<UploadProgress>(request, ct);
+    }
+
+    public Task<UploadProgress> Upload(string id, long offset, ReadOnlyMemory<byte> data, CancellationToken ct = default) =>
+        Json<UploadProgress>(new(HttpMethod.Put, $"uploads/{Uri.EscapeDataString(id)}?offset={offset}") { Content = new ReadOnlyMemoryContent(data) }, ct);
+
+    public Task<UploadProgress> UploadStatus(string id, CancellationToken ct = default) =>
+        Json<UploadProgress>(new(HttpMethod.Get, $"uploads/{Uri.EscapeDataString(id)}"), ct);
+
+    public async Task Delete(string path, CancellationToken ct = default) =>
+        (await Send(new(HttpMethod.Delete, Query("entries", path)), ct)).Dispose();
+
+    public Task<RemoteEntry> Move(string path, string target, bool replace, CancellationToken ct = default) =>
+        Json<RemoteEntry>(new(HttpMethod.Post, Query("move", path) + $"&target={Uri.EscapeDataString(target)}&replace={replace}"), ct);
+
+    static string Query(string route, string path) => $"{route}?path={Uri.EscapeDataString(path)}";
+    static EntityTagHeaderValue Tag(string eTag) => new($"\"{eTag}\"");
+
+    async Task<T> Json<T>(HttpRequestMessage request, CancellationToken ct)
+    {
+        using HttpResponseMessage response = await Send(request, ct);
+        return (await response.Content.ReadFromJsonAsync<T>(Options, ct))!;
+    }
+
+    async Task<HttpResponseMessage> Send(HttpRequestMessage request, CancellationToken ct)
+    {
+        using (request)
+        {
+            bool change = request.Method != HttpMethod.Get;
+            if (change) Mutation?.Invoke(true);
+            try
+            {
+                HttpResponseMessage response = await http.SendAsync(request, ct);
+                if (response.IsSuccessStatusCode) return response;
+                using (response)
+                    throw new RemoteException((int)response.StatusCode,
+                        $"{request.Method} {request.RequestUri}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync(ct)}");
+            }
+            finally { if (change) Mutation?.Invoke(false); }
+        }
+    }
+}
