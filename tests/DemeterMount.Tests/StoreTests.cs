@@ -1,0 +1,58 @@
+namespace DemeterMount.Tests;
+
+public class StoreTests : ServerTests
+{
+    // The store is rooted at a sub-folder, as a mount link's path usually is.
+    MountStore Store(bool readOnly = false) => new(Client, "/share", Cache, readOnly);
+
+    public StoreTests() => Directory.CreateDirectory(OnServer("share"));
+
+    [Fact]
+    public async Task Browse_lists_files_and_folders_under_the_root()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abc");
+        Directory.CreateDirectory(OnServer("share/sub"));
+        await using MountStore store = Store();
+
+        RemoteEntry[] entries = await store.List(@"\");
+
+        Assert.Equal([("/share/a.txt", false, 3L), ("/share/sub", true, 0L)],
+            entries.Select(entry => (entry.Path, entry.Directory, entry.Length)).Order());
+    }
+
+    [Fact]
+    public async Task Stat_finds_a_name_and_refuses_a_missing_one_with_404()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abc");
+        await using MountStore store = Store();
+
+        Assert.Equal("/share/a.txt", (await store.Stat(@"\a.txt")).Path);
+        Assert.Equal(404, (await Assert.ThrowsAsync<RemoteException>(() => store.Stat(@"\b.txt"))).Status);
+    }
+
+    [Fact]
+    public async Task Open_shares_one_file_and_reads_it_whole_across_blocks()
+    {
+        byte[] data = Bytes(5 * 512 * 1024);
+        File.WriteAllBytes(OnServer("share/big.bin"), data);
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Open(@"\big.bin", false);
+        Assert.Same(file, await store.Open(@"\big.bin", false));
+        byte[] read = new byte[data.Length + 10];
+        Assert.Equal(data.Length, await store.Read(file, 0, read));
+        Assert.Equal(data, read[..data.Length]);
+        Assert.Equal(0, await store.Read(file, data.Length, read));
+    }
+
+    [Fact]
+    public async Task Volume_shows_the_quota_and_use_and_null_when_the_server_is_gone()
+    {
+        File.WriteAllBytes(OnServer("share/a.bin"), new byte[1000]);
+        await using MountStore store = Store();
+
+        Assert.Equal(new RemoteVolume(100000000, 1000, 99999000), await store.Volume(default, true));
+        await Server.StopAsync();
+        Assert.Null(await store.Volume(default, false));
+    }
+}
