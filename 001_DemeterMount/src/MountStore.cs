@@ -6,6 +6,7 @@ namespace DemeterMount;
 /// </summary>
 public sealed class MountStore : IAsyncDisposable
 {
+    const int PartSize = 1024 * 1024;
     readonly DirectoryCache directories;
     readonly ReadCache blocks;
     readonly Dictionary<string, OpenFile> open = new(StringComparer.Ordinal);
@@ -84,16 +85,251 @@ public sealed class MountStore : IAsyncDisposable
         finally { file.Gate.Release(); }
     }
 
+    void Writable()
+    {
+        if (ReadOnly) throw new UnauthorizedAccessException("The mount is read-only.");
+    }
+
     /// <summary>
-    /// The last close releases the file.
+    /// A new file replaces any entry of a deleted one under the same path.
+    /// </summary>
+    public async Task<OpenFile> Create(string path, bool directory, CancellationToken ct, long allocationSize)
+    {
+        Writable();
+        OpenFile file = new(await Client.Create(Remote(path), directory, ct)) { References = 1, CopyLengthHint = allocationSize };
+        lock (open) open[file.Entry.Path] = file;
+        return file;
+    }
+
+    /// <summary>
+    /// The first change copies the file's first keep bytes to a data file in Cache. The manifest
+    /// is saved only once the data file is whole, so recovery never saves a partial copy.
+    /// </summary>
+    async Task Edit(OpenFile file, long keep, CancellationToken ct = default)
+    {
+        if (file.Local is not null) return;
+        EditJournal journal = new() { Endpoint = Client.Endpoint.ToString(), RemotePath = file.Entry.Path, BaseETag = file.Entry.ETag! };
+        FileStream local = new(journal.DataPath(Cache), FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+        try
+        {
+            byte[] part = new byte[PartSize];
+            for (long offset = 0; offset < keep;)
+            {
+                int read = await blocks.Read(file.Entry, offset, part.AsMemory(0, (int)Math.Min(PartSize, keep - offset)), ct);
+                await local.WriteAsync(part.AsMemory(0, read), ct);
+                offset += read;
+            }
+            await local.FlushAsync(ct);
+            journal.Save(Cache);
+        }
+        catch
+        {
+            local.Dispose();
+            File.Delete(journal.DataPath(Cache));
+            throw;
+        }
+        file.Local = local;
+        file.Journal = journal;
+    }
+
+    public async Task Write(OpenFile file, long offset, ReadOnlyMemory<byte> data, bool append)
+    {
+        Writable();
+        await file.Gate.WaitAsync();
+        try
+        {
+            if (file.Copy is null && !append && offset == 0 && file.Length == 0 && file.CopyLengthHint > 0)
+                await BeginCopy(file);
+            if (file.Copy is { Failed: false } copy && !append && offset == copy.Written && offset + data.Length <= copy.Length)
+            {
+                await WriteLocal(file, offset, data);
+                copy.Hash.AppendData(data.Span);
+                copy.Written += data.Length;
+                if (copy.Written - copy.Uploaded >= PartSize || copy.Written == copy.Length) await SendCopy(file, copy);
+                return;
+            }
+            if (file.Copy is { } broken) broken.Failed = true;
+            await Edit(file, file.Entry.Length);
+            await WriteLocal(file, append ? file.Local!.Length : offset, data);
+        }
+        finally { file.Gate.Release(); }
+    }
+
+    async Task WriteLocal(OpenFile file, long offset, ReadOnlyMemory<byte> data)
+    {
+        file.Local!.Position = offset;
+        await file.Local.WriteAsync(data);
+        file.Dirty = true;
+    }
+
+    /// <summary>
+    /// A copy in streams to one upload session as it is written, instead of waiting for the close.
+    /// </summary>
+    async Task BeginCopy(OpenFile file)
+    {
+        await Edit(file, 0);
+        CopyUpload copy = file.Copy = new CopyUpload(file.CopyLengthHint);
+        try
+        {
+            UploadProgress progress = await Client.BeginUpload(file.Entry.Path, copy.Length, file.Journal!.BaseETag);
+            file.Journal.UploadId = progress.Id;
+            file.Journal.CopyLength = copy.Length;
+            file.Journal.Save(Cache);
+        }
+        catch (Exception error) when (error is IOException or HttpRequestException) { copy.Failed = true; }
+    }
+
+    /// <summary>
+    /// Sends what the copy wrote since the last part. Once the server has it all, its ETag must be
+    /// the hash of what was written; anything else leaves the file to be saved whole.
+    /// </summary>
+    async Task SendCopy(OpenFile file, CopyUpload copy)
+    {
+        try
+        {
+            byte[] part = new byte[copy.Written - copy.Uploaded];
+            file.Local!.Position = copy.Uploaded;
+            await file.Local.ReadExactlyAsync(part);
+            UploadProgress progress = await Client.Upload(file.Journal!.UploadId!, copy.Uploaded, part);
+            copy.Uploaded = progress.Offset;
+            file.Journal.CopyWritten = copy.Written;
+            file.Journal.Save(Cache);
+            if (!progress.Complete) return;
+            RemoteEntry entry = await Client.Stat(file.Entry.Path);
+            if (entry.ETag != Convert.ToHexStringLower(copy.Hash.GetCurrentHash()))
+            {
+                copy.Failed = true;
+                return;
+            }
+            Saved(file, entry);
+        }
+        catch (Exception error) when (error is IOException or HttpRequestException) { copy.Failed = true; }
+    }
+
+    void Saved(OpenFile file, RemoteEntry entry)
+    {
+        file.Entry = entry;
+        file.Journal!.BaseETag = entry.ETag!;
+        file.Journal.Save(Cache);
+        file.Dirty = false;
+        file.SaveFailure = null;
+    }
+
+    /// <summary>
+    /// Keeps only the bytes that the new length leaves, without fetching the rest.
+    /// </summary>
+    public async Task SetLength(OpenFile file, long length, CancellationToken ct, long allocationSize)
+    {
+        Writable();
+        await file.Gate.WaitAsync(ct);
+        try
+        {
+            if (file.Copy is { } copy) copy.Failed = true;
+            await Edit(file, Math.Min(length, file.Entry.Length), ct);
+            file.Local!.SetLength(length);
+            file.Dirty = true;
+            file.CopyLengthHint = allocationSize;
+        }
+        finally { file.Gate.Release(); }
+    }
+
+    /// <summary>
+    /// An allocation on an empty file announces a copy in of that length.
+    /// </summary>
+    public Task ReserveAllocation(OpenFile file, long size)
+    {
+        Writable();
+        if (file.Length == 0) file.CopyLengthHint = size;
+        return Task.CompletedTask;
+    }
+
+    public async Task Flush(OpenFile file)
+    {
+        await file.Gate.WaitAsync();
+        try { await Save(file); }
+        finally { file.Gate.Release(); }
+    }
+
+    public async Task FlushAll()
+    {
+        OpenFile[] files;
+        lock (open) files = [.. open.Values];
+        foreach (OpenFile file in files) await Flush(file);
+    }
+
+    /// <summary>
+    /// Sends the whole data file against the journal's base, so a change made on the server
+    /// meanwhile is refused (412) instead of overwritten. A new delete mark cancels the save.
+    /// </summary>
+    async Task Save(OpenFile file)
+    {
+        if (!file.Dirty || file.Deleted) return;
+        using CancellationTokenSource cancel = new();
+        lock (file.SaveGate)
+        {
+            if (file.PendingDeletes > 0) return;
+            file.ActiveSave = cancel;
+        }
+        try
+        {
+            if (file.Copy is { } copy) copy.Failed = true;
+            UploadProgress progress = await Client.BeginUpload(file.Entry.Path, file.Local!.Length, file.Journal!.BaseETag, cancel.Token);
+            await Send(file.Local, progress, cancel.Token);
+            Saved(file, await Client.Stat(file.Entry.Path, cancel.Token));
+        }
+        catch (RemoteException error)
+        {
+            file.SaveFailure = error;
+            throw;
+        }
+        finally { lock (file.SaveGate) file.ActiveSave = null; }
+    }
+
+    async Task Send(FileStream data, UploadProgress progress, CancellationToken ct)
+    {
+        byte[] part = new byte[PartSize];
+        while (!progress.Complete)
+        {
+            Memory<byte> next = part.AsMemory(0, (int)Math.Min(PartSize, progress.Length - progress.Offset));
+            data.Position = progress.Offset;
+            await data.ReadExactlyAsync(next, ct);
+            progress = await Client.Upload(progress.Id, progress.Offset, next, ct);
+        }
+    }
+
+    void Remove(EditJournal journal)
+    {
+        File.Delete(journal.DataPath(Cache));
+        File.Delete(journal.ManifestPath(Cache));
+    }
+
+    /// <summary>
+    /// The last close saves (when asked) and releases the file. Unsaved data stays in Cache for
+    /// Recover, and the close fails.
     /// </summary>
     public async Task Close(OpenFile file, bool flush)
     {
         lock (open)
-        {
             if (--file.References > 0) return;
-            if (open.GetValueOrDefault(file.Entry.Path) == file) open.Remove(file.Entry.Path);
+        await file.Gate.WaitAsync();
+        try
+        {
+            if (flush) await Save(file);
         }
+        finally
+        {
+            lock (open)
+                if (file.References == 0 && open.GetValueOrDefault(file.Entry.Path) == file) open.Remove(file.Entry.Path);
+            if (file.References == 0)
+            {
+                file.Local?.Dispose();
+                file.Copy?.Dispose();
+                if (!file.Dirty && file.Journal is { } journal) Remove(journal);
+            }
+            file.Gate.Release();
+        }
+        if (file.Dirty && file.References == 0)
+            throw file.SaveFailure ?? new IOException($"Unsaved changes of {file.Entry.Path} are kept in {Cache}.");
     }
 
     public async ValueTask DisposeAsync()

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace DemeterMount.Tests;
 
 public class StoreTests : ServerTests
@@ -54,5 +56,60 @@ public class StoreTests : ServerTests
         Assert.Equal(new RemoteVolume(100000000, 1000, 99999000), await store.Volume(default, true));
         await Server.StopAsync();
         Assert.Null(await store.Volume(default, false));
+    }
+
+    [Fact]
+    public async Task Create_a_folder_and_a_file_in_it_write_append_and_close_saves_the_bytes()
+    {
+        await using MountStore store = Store();
+        await store.Close(await store.Create(@"\docs", true, default, 0), true);
+
+        OpenFile file = await store.Create(@"\docs\new.txt", false, default, 0);
+        await store.Write(file, 0, "hello "u8.ToArray(), false);
+        await store.Write(file, 0, "world"u8.ToArray(), true);
+        await store.Close(file, true);
+
+        Assert.Equal("hello world", File.ReadAllText(OnServer("share/docs/new.txt")));
+        Assert.Equal(Convert.ToHexStringLower(SHA1.HashData("hello world"u8)), (await Client.Stat("/share/docs/new.txt")).ETag);
+        Assert.Empty(Directory.GetFiles(Cache));
+    }
+
+    [Fact]
+    public async Task SetLength_truncates_and_extends_and_close_saves_the_new_length()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abcdef");
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Open(@"\a.txt", true);
+        await store.SetLength(file, 2, default, 0);
+        await store.SetLength(file, 4, default, 0);
+        await store.Close(file, true);
+
+        Assert.Equal("ab\0\0"u8.ToArray(), File.ReadAllBytes(OnServer("share/a.txt")));
+    }
+
+    [Fact]
+    public async Task A_save_over_a_change_on_the_server_fails_with_412_and_keeps_the_edit_in_the_cache()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "old");
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Open(@"\a.txt", true);
+        await store.Write(file, 0, "mine"u8.ToArray(), false);
+        File.WriteAllText(OnServer("share/a.txt"), "theirs");
+
+        Assert.Equal(412, (await Assert.ThrowsAsync<RemoteException>(() => store.Close(file, true))).Status);
+        Assert.Equal("theirs", File.ReadAllText(OnServer("share/a.txt")));
+        Assert.Equal([".data", ".json"], Directory.GetFiles(Cache).Select(Path.GetExtension).Order());
+    }
+
+    [Fact]
+    public async Task A_read_only_store_refuses_a_write()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abc");
+        await using MountStore store = Store(readOnly: true);
+
+        OpenFile file = await store.Open(@"\a.txt", false);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => store.Write(file, 0, "x"u8.ToArray(), false));
     }
 }
