@@ -112,4 +112,32 @@ public class StoreTests : ServerTests
         OpenFile file = await store.Open(@"\a.txt", false);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => store.Write(file, 0, "x"u8.ToArray(), false));
     }
+
+    [Fact]
+    public async Task A_copy_in_order_is_on_the_server_once_its_last_piece_is_written()
+    {
+        byte[] data = Bytes(3 * 1024 * 1024);
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Create(@"\copy.bin", false, default, data.Length);
+        for (int offset = 0; offset < data.Length; offset += 1024 * 1024)
+            await store.Write(file, offset, data.AsMemory(offset, 1024 * 1024), false);
+
+        Assert.Equal(data, File.ReadAllBytes(OnServer("share/copy.bin")));
+        Assert.False(file.Dirty);
+    }
+
+    [Fact]
+    public async Task A_copy_out_of_order_lands_whole_after_close()
+    {
+        byte[] data = Bytes(3 * 1024 * 1024);
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Create(@"\copy.bin", false, default, data.Length);
+        foreach (int offset in new[] { 0, 2, 1 }.Select(piece => piece * 1024 * 1024))
+            await store.Write(file, offset, data.AsMemory(offset, 1024 * 1024), false);
+        await store.Close(file, true);
+
+        Assert.Equal(data, File.ReadAllBytes(OnServer("share/copy.bin")));
+    }
 }
