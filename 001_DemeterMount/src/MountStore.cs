@@ -297,6 +297,79 @@ public sealed class MountStore : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// The mount root and folders with children are refused before Windows marks them.
+    /// </summary>
+    public async Task ValidateDelete(OpenFile file)
+    {
+        Writable();
+        if (file.Entry.Path == Root) throw new UnauthorizedAccessException("The mount root cannot be deleted.");
+        if (file.Entry.Directory && (await directories.List(file.Entry.Path, preload: false)).Length > 0)
+            throw new IOException($"{file.Entry.Path} is not empty.", unchecked((int)0x80070091));
+    }
+
+    /// <summary>
+    /// Called once per handle that sets or clears its mark; a file about to go is not saved.
+    /// </summary>
+    public void SetDeletePending(OpenFile file, bool pending)
+    {
+        lock (file.SaveGate)
+        {
+            file.PendingDeletes += pending ? 1 : -1;
+            if (pending) file.ActiveSave?.Cancel();
+        }
+    }
+
+    public async Task Delete(OpenFile file)
+    {
+        Writable();
+        await file.Gate.WaitAsync();
+        try
+        {
+            await Client.Delete(file.Entry.Path);
+            file.Deleted = true;
+            file.Dirty = false;
+            file.Local?.Dispose();
+            file.Local = null;
+            file.Copy?.Dispose();
+            file.Copy = null;
+            if (file.Journal is { } journal) Remove(journal);
+            file.Journal = null;
+        }
+        finally { file.Gate.Release(); }
+    }
+
+    /// <summary>
+    /// Unsaved edits move with the file: the journal then saves them under the new name.
+    /// </summary>
+    public async Task Rename(OpenFile file, string newPath, bool replace)
+    {
+        Writable();
+        string target = Remote(newPath);
+        await file.Gate.WaitAsync();
+        try
+        {
+            RemoteEntry moved;
+            try { moved = await Client.Move(file.Entry.Path, target, replace); }
+            catch (RemoteException error) when (error.Status == 412 && !replace)
+            {
+                throw new IOException($"{target} already exists.", unchecked((int)0x800700B7));
+            }
+            lock (open)
+            {
+                if (open.GetValueOrDefault(file.Entry.Path) == file) open.Remove(file.Entry.Path);
+                open[target] = file;
+            }
+            file.Entry = moved;
+            if (file.Journal is { } journal)
+            {
+                journal.RemotePath = target;
+                journal.Save(Cache);
+            }
+        }
+        finally { file.Gate.Release(); }
+    }
+
     void Remove(EditJournal journal)
     {
         File.Delete(journal.DataPath(Cache));

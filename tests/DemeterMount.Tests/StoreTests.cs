@@ -140,4 +140,69 @@ public class StoreTests : ServerTests
 
         Assert.Equal(data, File.ReadAllBytes(OnServer("share/copy.bin")));
     }
+
+    [Fact]
+    public async Task Delete_removes_a_file_and_an_empty_folder()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abc");
+        Directory.CreateDirectory(OnServer("share/empty"));
+        await using MountStore store = Store();
+        Assert.Equal(2, (await store.List(@"\")).Length);
+
+        foreach (string path in new[] { @"\a.txt", @"\empty" })
+        {
+            OpenFile file = await store.Open(path, true);
+            await store.ValidateDelete(file);
+            store.SetDeletePending(file, true);
+            await store.Delete(file);
+            await store.Close(file, true);
+        }
+
+        Assert.Empty(Directory.GetFileSystemEntries(OnServer("share")));
+        Assert.Empty(await store.List(@"\"));
+    }
+
+    [Fact]
+    public async Task ValidateDelete_refuses_the_root_and_a_folder_with_children()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "abc");
+        await using MountStore store = Store();
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(async () => await store.ValidateDelete(await store.Open(@"\", true)));
+        Directory.CreateDirectory(OnServer("share/full"));
+        File.WriteAllText(OnServer("share/full/b.txt"), "b");
+        IOException error = await Assert.ThrowsAsync<IOException>(async () => await store.ValidateDelete(await store.Open(@"\full", true)));
+        Assert.Equal(unchecked((int)0x80070091), error.HResult);
+    }
+
+    [Fact]
+    public async Task Rename_keeps_unsaved_edits_and_saves_them_under_the_new_name()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "old");
+        await using MountStore store = Store();
+
+        OpenFile file = await store.Open(@"\a.txt", true);
+        await store.Write(file, 0, "new"u8.ToArray(), false);
+        await store.Rename(file, @"\b.txt", false);
+        await store.Close(file, true);
+
+        Assert.False(File.Exists(OnServer("share/a.txt")));
+        Assert.Equal("new", File.ReadAllText(OnServer("share/b.txt")));
+    }
+
+    [Fact]
+    public async Task Rename_onto_an_existing_name_needs_replace()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "a");
+        File.WriteAllText(OnServer("share/b.txt"), "b");
+        await using MountStore store = Store();
+        OpenFile file = await store.Open(@"\a.txt", true);
+
+        IOException error = await Assert.ThrowsAsync<IOException>(() => store.Rename(file, @"\b.txt", false));
+        Assert.Equal(unchecked((int)0x800700B7), error.HResult);
+        await store.Rename(file, @"\b.txt", true);
+
+        Assert.False(File.Exists(OnServer("share/a.txt")));
+        Assert.Equal("a", File.ReadAllText(OnServer("share/b.txt")));
+    }
 }
