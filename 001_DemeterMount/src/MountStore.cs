@@ -405,6 +405,41 @@ public sealed class MountStore : IAsyncDisposable
             throw file.SaveFailure ?? new IOException($"Unsaved changes of {file.Entry.Path} are kept in {Cache}.");
     }
 
+    /// <summary>
+    /// Saves the edits that a crash or a failed save left in Cache. An invalid manifest stops the
+    /// start; one that cannot be saved now stays for the next start.
+    /// </summary>
+    public async Task Recover(CancellationToken ct)
+    {
+        foreach (EditJournal journal in EditJournal.ReadAll(Cache))
+        {
+            if (journal.Endpoint != Client.Endpoint.ToString()) continue;
+            string files = $"{journal.ManifestPath(Cache)} {journal.DataPath(Cache)}";
+            if (journal.CopyLength is { } length && journal.CopyWritten < length)
+            {
+                Log.Warn($"MountStore.recover kept=\"{Log.Escape(files)}\" reason=\"the copy to {Log.Escape(journal.RemotePath)} never finished\"");
+                continue;
+            }
+            try
+            {
+                using (FileStream data = File.OpenRead(journal.DataPath(Cache)))
+                {
+                    UploadProgress? progress = null;
+                    if (journal.UploadId is { } id)
+                        try { progress = await Client.UploadStatus(id, ct); }
+                        catch (RemoteException error) when (error.Status == 404) { }
+                    progress ??= await Client.BeginUpload(journal.RemotePath, data.Length, journal.BaseETag, ct);
+                    await Send(data, progress, ct);
+                }
+                Remove(journal);
+            }
+            catch (Exception error) when (error is IOException or HttpRequestException)
+            {
+                Log.Warn($"MountStore.recover kept=\"{Log.Escape(files)}\" error=\"{Log.Escape(error.Message)}\"");
+            }
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         await directories.DisposeAsync();

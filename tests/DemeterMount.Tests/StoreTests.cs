@@ -205,4 +205,46 @@ public class StoreTests : ServerTests
         Assert.False(File.Exists(OnServer("share/a.txt")));
         Assert.Equal("a", File.ReadAllText(OnServer("share/b.txt")));
     }
+
+    // Drops the store without closing, as a crash would.
+    async Task LeaveEdit(string path, byte[] data, long allocationSize = 0)
+    {
+        await using MountStore store = Store();
+        OpenFile file = allocationSize > 0 ? await store.Create(path, false, default, allocationSize) : await store.Open(path, true);
+        await store.Write(file, 0, data, false);
+    }
+
+    [Fact]
+    public async Task Recover_saves_an_edit_left_behind()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "old");
+        await LeaveEdit(@"\a.txt", "new"u8.ToArray());
+
+        await using MountStore store = Store();
+        await store.Recover(default);
+
+        Assert.Equal("new", File.ReadAllText(OnServer("share/a.txt")));
+        Assert.Empty(Directory.GetFiles(Cache));
+    }
+
+    [Fact]
+    public async Task Recover_keeps_a_conflict_a_short_copy_and_another_endpoint()
+    {
+        File.WriteAllText(OnServer("share/a.txt"), "old");
+        await LeaveEdit(@"\a.txt", "new"u8.ToArray());
+        File.WriteAllText(OnServer("share/a.txt"), "theirs");
+        await LeaveEdit(@"\copy.bin", Bytes(1024 * 1024), allocationSize: 2 * 1024 * 1024);
+        File.WriteAllText(OnServer("share/b.txt"), "b");
+        EditJournal other = new() { Endpoint = "https://elsewhere:50000/", RemotePath = "/share/b.txt", BaseETag = (await Client.Stat("/share/b.txt")).ETag! };
+        File.WriteAllText(other.DataPath(Cache), "other");
+        other.Save(Cache);
+
+        await using MountStore store = Store();
+        await store.Recover(default);
+
+        Assert.Equal("theirs", File.ReadAllText(OnServer("share/a.txt")));
+        Assert.Empty(File.ReadAllBytes(OnServer("share/copy.bin")));
+        Assert.Equal("b", File.ReadAllText(OnServer("share/b.txt")));
+        Assert.Equal(6, Directory.GetFiles(Cache).Length);
+    }
 }
