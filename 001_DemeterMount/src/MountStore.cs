@@ -384,6 +384,7 @@ public sealed class MountStore : IAsyncDisposable
     {
         lock (open)
             if (--file.References > 0) return;
+        bool last = false;
         await file.Gate.WaitAsync();
         try
         {
@@ -391,9 +392,10 @@ public sealed class MountStore : IAsyncDisposable
         }
         finally
         {
+            // An open during the save takes the file back, and it stays.
             lock (open)
-                if (file.References == 0 && open.GetValueOrDefault(file.Entry.Path) == file) open.Remove(file.Entry.Path);
-            if (file.References == 0)
+                if ((last = file.References == 0) && open.GetValueOrDefault(file.Entry.Path) == file) open.Remove(file.Entry.Path);
+            if (last)
             {
                 file.Local?.Dispose();
                 file.Copy?.Dispose();
@@ -401,7 +403,7 @@ public sealed class MountStore : IAsyncDisposable
             }
             file.Gate.Release();
         }
-        if (file.Dirty && file.References == 0)
+        if (last && file.Dirty)
             throw file.SaveFailure ?? new IOException($"Unsaved changes of {file.Entry.Path} are kept in {Cache}.");
     }
 

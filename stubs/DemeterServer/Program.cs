@@ -56,13 +56,13 @@ public static class Program
         }
 
         // A null base means the file must not exist.
-        bool Changed(string path, string? baseETag) => Entry(path) is { } entry ? entry.Directory || entry.ETag != baseETag : baseETag is not null;
+        bool Changed(RemoteEntry? current, string? baseETag) => current is { } entry ? entry.Directory || entry.ETag != baseETag : baseETag is not null;
         UploadProgress Progress(Upload upload, bool complete) => new(upload.Id, upload.Data.Length, upload.Length, complete);
 
         IResult Complete(Upload upload)
         {
             uploads.TryRemove(upload.Id, out _);
-            if (Changed(upload.Path, upload.BaseETag)) return Fail(412, $"{upload.Path} changed during the upload.");
+            if (Changed(Entry(upload.Path), upload.BaseETag)) return Fail(412, $"{upload.Path} changed during the upload.");
             File.WriteAllBytes(Local(upload.Path), upload.Data.ToArray());
             return Results.Ok(Progress(upload, true));
         }
@@ -97,8 +97,9 @@ public static class Program
         app.MapPost("/uploads", (HttpRequest request, string path, long length) =>
         {
             string? baseETag = request.Headers.IfMatch.Count > 0 ? request.Headers.IfMatch.ToString().Trim('"') : null;
-            if (Changed(path, baseETag)) return Fail(412, $"{path} changed on the server.");
-            if (Used() - (ulong)(Entry(path)?.Length ?? 0) + (ulong)length > quota) return Fail(507, "The quota is exceeded.");
+            RemoteEntry? current = Entry(path);
+            if (Changed(current, baseETag)) return Fail(412, $"{path} changed on the server.");
+            if (Used() - (ulong)(current?.Length ?? 0) + (ulong)length > quota) return Fail(507, "The quota is exceeded.");
             Upload upload = new(Guid.NewGuid().ToString("N"), DemeterClient.Normalize(path), length, baseETag);
             if (length == 0) return Complete(upload);
             uploads[upload.Id] = upload;
