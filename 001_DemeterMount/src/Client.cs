@@ -79,8 +79,8 @@ sealed class ReadCache(DemeterClient client)
             else
             {
                 // Lazy makes concurrent readers of the same block share one Load instead of each
-                // fetching it.
-                node = recent.AddFirst(new Block(key, new Lazy<Task<byte[]>>(() => Load(entry, offset, ct))));
+                // fetching it. The Load takes no reader's token, since each reader waits with its own.
+                node = recent.AddFirst(new Block(key, new Lazy<Task<byte[]>>(() => Load(entry, offset, CancellationToken.None))));
                 blocks.Add(key, node);
                 // Keeps at most 64 blocks (64 MiB) by evicting the least recently used one from
                 // the tail.

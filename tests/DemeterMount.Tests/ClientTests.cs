@@ -28,6 +28,15 @@ public class ClientTests : ServerTests
         Assert.Equal(100, await cache.Read(entry, data.Length - 100, buffer, default));
         Assert.Equal(data[^100..], buffer[..100]);
         Assert.Equal(0, await cache.Read(entry, data.Length, buffer, default));
+
+        // A reader that gives up does not cancel the load another reader of the block waits on.
+        using CancellationTokenSource cancel = new();
+        ReadCache shared = new(Client);
+        Task<int> first = shared.Read(entry, 0, new byte[10], cancel.Token);
+        Task<int> second = shared.Read(entry, 0, buffer, default);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        Assert.Equal(4096, await second);
     }
 
     [Fact]
