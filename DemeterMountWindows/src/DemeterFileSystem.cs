@@ -216,11 +216,11 @@ namespace DemeterMount.Windows
         {            
             // The file is opened writable when any write, attribute or delete right is granted. A
             // read-only open passes false.
-            OpenFile entry = store.Open(fileName, (grantedAccess & (uint)(FileSystemRights.WriteData | FileSystemRights.AppendData
+            OpenFile file = store.Open(fileName, (grantedAccess & (uint)(FileSystemRights.WriteData | FileSystemRights.AppendData
                 | FileSystemRights.WriteAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.Delete)) != 0).GetAwaiter().GetResult();
             fileNode = null!;
-            fileDesc = NewHandle(entry, createOptions);
-            fileInfo = Info(entry.Entry, entry.Length);
+            fileDesc = NewHandle(file, createOptions);
+            fileInfo = Info(file.Entry, file.Length);
             normalizedName = null!;
             return STATUS_SUCCESS;
         }
@@ -229,11 +229,11 @@ namespace DemeterMount.Windows
             byte[] securityDescriptor, ulong allocationSize, out object fileNode, out object fileDesc,
             out FileInfo fileInfo, out string normalizedName)
         {
-            OpenFile entry = store.Create(fileName, (createOptions & FileSystemBase.FILE_DIRECTORY_FILE) != 0,
+            OpenFile file = store.Create(fileName, (createOptions & FileSystemBase.FILE_DIRECTORY_FILE) != 0,
                 default, checked((long)allocationSize)).GetAwaiter().GetResult();
             fileNode = null!;
-            fileDesc = NewHandle(entry, createOptions);
-            fileInfo = Info(entry.Entry, entry.Length);
+            fileDesc = NewHandle(file, createOptions);
+            fileInfo = Info(file.Entry, file.Length);
             normalizedName = null!;
             return STATUS_SUCCESS;
         }
@@ -241,26 +241,26 @@ namespace DemeterMount.Windows
         public override int Overwrite(object fileNode, object fileDesc, uint attributes, bool replaceAttributes,
             ulong allocationSize, out FileInfo fileInfo)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
-            store.SetLength(entry, 0, default, checked((long)allocationSize)).GetAwaiter().GetResult();
-            fileInfo = Info(entry.Entry, entry.Length);
+            OpenFile file = ((Handle)fileDesc).File;
+            store.SetLength(file, 0, default, checked((long)allocationSize)).GetAwaiter().GetResult();
+            fileInfo = Info(file.Entry, file.Length);
             return STATUS_SUCCESS;
         }
 
         public override int Read(object fileNode, object fileDesc, IntPtr buffer, ulong offset,
             uint length, out uint bytesTransferred)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
+            OpenFile file = ((Handle)fileDesc).File;
             bytesTransferred = 0;
             // Reading at or past the end reports end of file. Reads that start inside the file may
             // return fewer bytes than asked.
-            if (offset >= (ulong)entry.Length)
+            if (offset >= (ulong)file.Length)
                 return STATUS_END_OF_FILE;
 
             byte[] chunk = new byte[Math.Min(length, TransferBufferSize)];
             while (bytesTransferred < length)
             {
-                int read = store.Read(entry,
+                int read = store.Read(file,
                     checked((long)(offset + bytesTransferred)),
                     chunk.AsMemory(0, (int)Math.Min(chunk.Length, length - bytesTransferred))).GetAwaiter().GetResult();
                 // A zero-byte read means the data has run out. The loop stops and reports what was
@@ -278,12 +278,12 @@ namespace DemeterMount.Windows
             out uint bytesTransferred, out FileInfo fileInfo)
         {
             Handle handle = (Handle)fileDesc;
-            OpenFile entry = handle.File;
+            OpenFile file = handle.File;
             bytesTransferred = 0;
             // With constrained I/O the write may not extend the file. It is cut to the current
             // length, or to nothing if it starts past the end.
             if (constrainedIo)
-                length = offset >= (ulong)entry.Length ? 0 : (uint)Math.Min(length, (ulong)entry.Length - offset);
+                length = offset >= (ulong)file.Length ? 0 : (uint)Math.Min(length, (ulong)file.Length - offset);
 
             byte[] chunk = new byte[Math.Min(length, TransferBufferSize)];
             while (bytesTransferred < length)
@@ -293,13 +293,13 @@ namespace DemeterMount.Windows
                 // When appending, the offset is ignored and each chunk goes to the current end of
                 // the file.
                 long writeOffset = writeToEndOfFile ? 0 : checked((long)(offset + bytesTransferred));
-                store.Write(entry, writeOffset, chunk.AsMemory(0, count), writeToEndOfFile).GetAwaiter().GetResult();
+                store.Write(file, writeOffset, chunk.AsMemory(0, count), writeToEndOfFile).GetAwaiter().GetResult();
                 bytesTransferred += (uint)count;
             }
             if (handle.WriteThrough)
-                store.Flush(entry).GetAwaiter().GetResult();
+                store.Flush(file).GetAwaiter().GetResult();
 
-            fileInfo = Info(entry.Entry, entry.Length);
+            fileInfo = Info(file.Entry, file.Length);
             return STATUS_SUCCESS;
         }
 
@@ -313,17 +313,17 @@ namespace DemeterMount.Windows
             }
             else
             {
-                OpenFile entry = ((Handle)fileDesc).File;
-                store.Flush(entry).GetAwaiter().GetResult();
-                fileInfo = Info(entry.Entry, entry.Length);
+                OpenFile file = ((Handle)fileDesc).File;
+                store.Flush(file).GetAwaiter().GetResult();
+                fileInfo = Info(file.Entry, file.Length);
             }
             return STATUS_SUCCESS;
         }
 
         public override int GetFileInfo(object fileNode, object fileDesc, out FileInfo fileInfo)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
-            fileInfo = Info(entry.Entry, entry.Length);
+            OpenFile file = ((Handle)fileDesc).File;
+            fileInfo = Info(file.Entry, file.Length);
             return STATUS_SUCCESS;
         }
 
@@ -331,8 +331,8 @@ namespace DemeterMount.Windows
             ulong creationTime, ulong lastAccessTime, ulong lastWriteTime, ulong changeTime,
             out FileInfo fileInfo)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
-            fileInfo = Info(entry.Entry, entry.Length);
+            OpenFile file = ((Handle)fileDesc).File;
+            fileInfo = Info(file.Entry, file.Length);
             // Times and attributes are never stored. The call succeeds only for requests that
             // change no time and use only the hidden, directory, archive or normal attribute bits.
             // uint.MaxValue means "leave attributes unchanged".
@@ -348,26 +348,26 @@ namespace DemeterMount.Windows
         public override int SetFileSize(object fileNode, object fileDesc, ulong newSize,
             bool setAllocationSize, out FileInfo fileInfo)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
+            OpenFile file = ((Handle)fileDesc).File;
             // Setting a file size, or shrinking the allocation below the current length, changes
             // the length. Growing only the allocation reserves space and keeps the length as it
             // is.
-            if (!setAllocationSize || (ulong)entry.Length > newSize)
+            if (!setAllocationSize || (ulong)file.Length > newSize)
             {
-                store.SetLength(entry, checked((long)newSize), default, 0L).GetAwaiter().GetResult();
+                store.SetLength(file, checked((long)newSize), default, 0L).GetAwaiter().GetResult();
             }
             else
             {
-                store.ReserveAllocation(entry, checked((long)newSize)).GetAwaiter().GetResult();
+                store.ReserveAllocation(file, checked((long)newSize)).GetAwaiter().GetResult();
             }
-            fileInfo = Info(entry.Entry, entry.Length);
+            fileInfo = Info(file.Entry, file.Length);
             return STATUS_SUCCESS;
         }
 
         public override int CanDelete(object fileNode, object fileDesc, string fileName)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
-            store.ValidateDelete(entry).GetAwaiter().GetResult();
+            OpenFile file = ((Handle)fileDesc).File;
+            store.ValidateDelete(file).GetAwaiter().GetResult();
             return STATUS_SUCCESS;
         }
 
@@ -395,20 +395,20 @@ namespace DemeterMount.Windows
 
         public override void Cleanup(object fileNode, object fileDesc, string fileName, uint flags)
         {
-            OpenFile entry = ((Handle)fileDesc).File;
+            OpenFile file = ((Handle)fileDesc).File;
             try
             {
                 // The delete happens here, not in Close. Failures cannot be returned from Cleanup,
                 // so they are reported with the cache directory where unsaved data can be
                 // recovered.
                 if ((flags & FileSystemBase.CleanupDelete) != 0)
-                    store.Delete(entry).GetAwaiter().GetResult();
+                    store.Delete(file).GetAwaiter().GetResult();
                 else
-                    store.Flush(entry).GetAwaiter().GetResult();
+                    store.Flush(file).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
-                report($"CLEANUP FAILED: {entry.Entry.Path}: {ex.Message} Recovery directory: {store.Cache}");
+                report($"CLEANUP FAILED: {file.Entry.Path}: {ex.Message} Recovery directory: {store.Cache}");
             }
             
         }
