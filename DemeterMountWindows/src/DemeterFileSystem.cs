@@ -159,16 +159,16 @@ namespace DemeterMount.Windows
         /// </summary>
         private FileInfo Info(RemoteEntry entry, long? length = null)
         {
-            // Hidden (0x2) is set for dot-names other than the root, and read-only (0x1) is set on
-            // every entry of a read-only mount. Allocation is rounded up to 4096: 5000 bytes gives
+            // Hidden is set for dot-names other than the root, and read-only is set on every entry
+            // of a read-only mount. Allocation is rounded up to 4096: 5000 bytes gives
             // 8192.
             ulong time = (ulong)entry.Modified.UtcDateTime.ToFileTimeUtc();
             ulong size = (ulong)(length ?? entry.Length);
             return new FileInfo
             {
-                FileAttributes = (entry.Directory ? 0x10U : 0x20U)
-                    | (entry.Path != store.Root && DemeterClient.Name(entry.Path).StartsWith('.') ? 0x2U : 0)
-                    | (store.ReadOnly ? 0x1U : 0),
+                FileAttributes = (uint)(entry.Directory ? FileAttributes.Directory : FileAttributes.Archive)
+                    | (entry.Path != store.Root && DemeterClient.Name(entry.Path).StartsWith('.') ? (uint)FileAttributes.Hidden : 0)
+                    | (store.ReadOnly ? (uint)FileAttributes.ReadOnly : 0),
                 FileSize = entry.Directory ? 0 : size,
                 AllocationSize = entry.Directory ? 0 :
                     (size + 4095) / 4096 * 4096,
@@ -340,7 +340,7 @@ namespace DemeterMount.Windows
                 return STATUS_ACCESS_DENIED;
             if (creationTime != 0 || lastAccessTime != 0 || lastWriteTime != 0 || changeTime != 0)
                 return STATUS_INVALID_DEVICE_REQUEST;
-            if (attributes != uint.MaxValue && (attributes & ~(0x02U | 0x10U | 0x20U | 0x80U)) != 0)
+            if (attributes != uint.MaxValue && (attributes & ~(uint)(FileAttributes.Hidden | FileAttributes.Directory | FileAttributes.Archive | FileAttributes.Normal)) != 0)
                 return STATUS_INVALID_DEVICE_REQUEST;
             return STATUS_SUCCESS;
         }
